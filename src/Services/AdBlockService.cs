@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
 using System.Text.Json;
-using SelneRia.Core.Common;
 
 namespace SelneRia.Services;
 

@@ -19,6 +19,13 @@ namespace SelneRia.Services
         public string DisplaySize => SizeGb >= 1 ? $"{SizeGb:0.0} GB" : $"{SizeMb:0} MB";
     }
 
+    /// <summary>How a SpaceTarget is cleaned: a cache's contents, or a leftover folder as a whole.</summary>
+    public enum CleanMode
+    {
+        Contents,
+        WholeFolder
+    }
+
     public class DirUsage
     {
         public string Name { get; set; } = "";

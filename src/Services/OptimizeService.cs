@@ -193,3 +193,20 @@ public class StartupAdvice
     public string Impact { get; set; } = "低";
     public string Advice => Impact switch { "高" => "建议禁用（常见为更新器/后台驻留）", "中" => "可视需要禁用", _ => "一般可保留" };
 }
+
+/// <summary>电脑体检结果。</summary>
+public class HealthReport
+{
+    public List<HealthItem> Items { get; } = new();
+    public int TotalScore { get; set; }
+    public string Rating { get; set; } = "";
+}
+
+public class HealthItem
+{
+    public string Name { get; set; } = "";
+    public int Score { get; set; }
+    public string Status { get; set; } = "";
+    public string Suggestion { get; set; } = "";
+    public string Level { get; set; } = "";
+}

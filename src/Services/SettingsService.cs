@@ -92,4 +92,12 @@ namespace SelneRia.Services
         public bool ConfirmBeforeClean { get; set; } = true;
         public ThemeMode Theme { get; set; } = ThemeMode.System;
     }
+
+    /// <summary>界面主题；System 跟随 Windows 的应用主题。</summary>
+    public enum ThemeMode
+    {
+        Light,
+        Dark,
+        System
+    }
 }

@@ -1,0 +1,6 @@
+namespace SelneRia.Services;
+
+public interface ISystemInfoService
+{
+    Task<SystemInfoResult> GetSystemInfoAsync();
+}
