@@ -17,7 +17,7 @@ namespace SelneRia.Services
         /// PostAsync.
         /// </summary>
         public const string ProductCode = "selneria";
-        private const string BaseUrl = "https://auth.example/center/?r=open/";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("SELNERIA_CENTER_URL") ?? "https://auth.example/center/?r=open/";
         // 授权中心配置的 API 服务端 key。
         private const string ServerKey = "YOUR_SERVER_KEY";
 
