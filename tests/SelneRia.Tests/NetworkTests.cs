@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J15 network tool and J20 LAN share, all on loopback.</summary>
+/// <summary>J15 network tool and J20 network security (LAN share on loopback, privacy traces).</summary>
 public class NetworkTests
 {
     [Fact]
@@ -82,5 +82,23 @@ public class NetworkTests
         }
         finally { service.StopShare(); }
         Assert.Equal("", service.ShareUrl);
+    }
+
+    [Fact]
+    public async Task Privacy_CleansTheNamedTracesOnly_CountingFilesAndBytes()
+    {
+        var recent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Recent");
+        var jump = Directory.CreateDirectory(Path.Combine(recent, "AutomaticDestinations")).FullName;
+        File.WriteAllBytes(Path.Combine(recent, "a.lnk"), new byte[100]);
+        File.WriteAllBytes(Path.Combine(recent, "b.lnk"), new byte[50]);
+        File.WriteAllBytes(Path.Combine(jump, "x.automaticDestinations-ms"), new byte[10]);
+        var service = new NetSecService();
+        Assert.Contains(service.PrivacyTargets(), p => p.Name == "最近使用的文件");
+
+        var (count, freed) = await service.CleanPrivacyAsync(new List<string> { "最近使用的文件" }, new Progress<string>());
+
+        Assert.Equal((2, 150L), (count, freed));
+        Assert.Empty(Directory.GetFiles(recent));
+        Assert.True(File.Exists(Path.Combine(jump, "x.automaticDestinations-ms")));
     }
 }
