@@ -17,7 +17,11 @@ public partial class DiskToolPage : Page
         DataContext = _vm;
     }
 
-    /// <summary>The file is deleted outright, not sent to the recycle bin, so the user confirms first.</summary>
+    /// <summary>
+    /// The file is deleted outright, not sent to the recycle bin, so the user confirms first. The
+    /// command does not catch, and files in use or owned by the system (pagefile.sys, hiberfil.sys
+    /// show up in a scan of C:\) throw, so the failure is shown as the status instead.
+    /// </summary>
     private void Delete_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button btn && btn.Tag is LargeFileInfo file)
@@ -25,7 +29,14 @@ public partial class DiskToolPage : Page
             if (MessageBox.Show($"确定要删除文件「{file.Name}」吗？此操作不可恢复。",
                 "确认删除", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                _vm.DeleteFileCommand.Execute(file);
+                try
+                {
+                    _vm.DeleteFileCommand.Execute(file);
+                }
+                catch (Exception ex)
+                {
+                    _vm.StatusText = $"删除失败: {ex.Message}";
+                }
             }
         }
     }
