@@ -16,7 +16,7 @@ public class AdBlockTests
 
     private static AdBlockService FreshService()
     {
-        File.Delete(Path.Combine(DataDir, "adblock_rules.json"));
+        File.Delete(Path.Combine(Directory.CreateDirectory(DataDir).FullName, "adblock_rules.json"));
         return new AdBlockService();
     }
 
