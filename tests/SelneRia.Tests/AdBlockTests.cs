@@ -29,22 +29,23 @@ public class AdBlockTests
         var vm = new AdBlockViewModel(service, Guard());
         Assert.Equal(8, vm.RuleCount);
         Assert.Equal(8, vm.Rules.Select(r => r.Id).Distinct().Count());
+        // Each step must save on its own, so the saved rules are read back after every one.
+        Task<List<AdBlockRule>> Saved() => new AdBlockService().GetRulesAsync();
 
         await vm.AddRuleCommand.ExecuteAsync(new AdBlockRule { Name = "测试", Pattern = "*.ads.example.com" });
         Assert.Equal(9, vm.RuleCount);
         Assert.Equal(8, vm.EnabledRuleCount);
+        Assert.Equal(9, (await Saved()).Count);
 
         var first = vm.Rules[0];
         first.IsEnabled = false;
         await vm.ToggleRuleCommand.ExecuteAsync(first);
         Assert.Equal(7, vm.EnabledRuleCount);
+        Assert.False((await Saved()).Single(r => r.Id == first.Id).IsEnabled);
 
         await vm.RemoveRuleCommand.ExecuteAsync(vm.Rules[1]);
         Assert.Equal(8, vm.RuleCount);
-
-        var reloaded = await new AdBlockService().GetRulesAsync();
-        Assert.Equal(vm.Rules.Select(r => r.Id), reloaded.Select(r => r.Id));
-        Assert.False(reloaded.Single(r => r.Id == first.Id).IsEnabled);
+        Assert.Equal(vm.Rules.Select(r => r.Id), (await Saved()).Select(r => r.Id));
     }
 
     [Fact]

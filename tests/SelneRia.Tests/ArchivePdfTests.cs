@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -42,15 +43,18 @@ public class ArchivePdfTests
     [Fact]
     public async Task Archive_EntryEscapingTheTargetFolder_IsRefused()
     {
+        var dest = TestEnvironment.NewDir("dest");
+        // A sibling folder whose name starts with the target's name: a plain prefix check lets it through.
+        var entry = $"../{Path.GetFileName(dest)}x/escaped.txt";
         var zip = Path.Combine(TestEnvironment.NewDir("evil"), "evil.zip");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-        using (var w = new StreamWriter(archive.CreateEntry("../escaped.txt").Open()))
+        using (var w = new StreamWriter(archive.CreateEntry(entry).Open()))
             w.Write("x");
-        var dest = TestEnvironment.NewDir("dest");
 
-        await Assert.ThrowsAsync<SharpCompress.Common.ExtractionException>(
+        var ex = await Assert.ThrowsAsync<SharpCompress.Common.ExtractionException>(
             () => new ArchiveService().ExtractAsync(zip, dest, new Progress<double>()));
-        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(dest)!, "escaped.txt")));
+        Assert.Equal("压缩包条目路径超出解压目录：" + entry, ex.Message);
+        Assert.False(File.Exists(Path.Combine(dest + "x", "escaped.txt")));
     }
 
     private static string MakePdf(string dir, string name, params string[] pageTexts)
@@ -104,8 +108,8 @@ public class ArchivePdfTests
         Assert.Equal(3, Pages(compressed));
 
         var marked = Path.Combine(dir, "marked.pdf");
-        await service.AddWatermarkAsync(b, marked, "CONFIDENTIAL");
-        Assert.Contains("CONFIDENTIAL", await service.ExtractTextAsync(marked));
+        await service.AddWatermarkAsync(a, marked, "CONFIDENTIAL");
+        Assert.Equal(2, Regex.Count(await service.ExtractTextAsync(marked), "CONFIDENTIAL"));
 
         var images = Path.Combine(dir, "img");
         await service.ConvertToImagesAsync(merged, images);
@@ -120,6 +124,8 @@ public class ArchivePdfTests
         }
         var fromWord = Path.Combine(dir, "report.pdf");
         await service.WordToPdfAsync(docx, fromWord);
-        Assert.Contains("Quarterly report", await service.ExtractTextAsync(fromWord));
+        // Each paragraph on its own line.
+        Assert.Equal(new[] { "Quarterly report", "All good" },
+            (await service.ExtractTextAsync(fromWord)).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
     }
 }

@@ -66,6 +66,9 @@ public class CleaningTests
 
         Assert.Equal(new[] { "big.bin", "mid.bin" }, found.Select(f => f.Name));
         Assert.Equal(4, lastCount);
+        // With room for more, every file of at least the minimum is kept: edge.bin is exactly 1 MB.
+        var roomy = await cleaner.ScanLargeFilesAsync(root, new Progress<int>(), CancellationToken.None, 10, 1);
+        Assert.Equal(new[] { "big.bin", "mid.bin", "edge.bin" }, roomy.Select(f => f.Name));
 
         cleaner.DeleteFile(found[0].Path);
         Assert.False(File.Exists(found[0].Path));
@@ -102,12 +105,17 @@ public class CleaningTests
         var orphan = Path.Combine(appData, "LongGoneTool");
         WriteFile(orphan, "cache.db", 2048);
         Directory.CreateDirectory(Path.Combine(appData, "EmptyTool"));
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        // The app's own data is never a leftover; a folder named within an installed program's folder name is that program's.
+        WriteFile(Path.Combine(local, "SelneRia"), "own.dat", 10);
+        Directory.CreateDirectory(Path.Combine(local, "Programs", "Paint Studio 2"));
+        WriteFile(Path.Combine(appData, "Paint Studio"), "prefs.ini", 10);
         var cleaner = new CleanerService(new SoftwareManagerService());
 
         var targets = await cleaner.ScanOrphanAsync(new Progress<int>(), CancellationToken.None);
         var target = Assert.Single(targets, t => t.Name == "LongGoneTool");
         Assert.Equal(CleanMode.WholeFolder, target.Mode);
-        Assert.DoesNotContain(targets, t => t.Name is "EmptyTool" or "SelneRia");
+        Assert.DoesNotContain(targets, t => t.Name is "EmptyTool" or "SelneRia" or "Paint Studio");
 
         Assert.Equal(2048, await cleaner.CleanAsync(new List<SpaceTarget> { target }, new Progress<double>()));
         Assert.False(Directory.Exists(orphan));

@@ -33,22 +33,23 @@ public class FileToolTests
     public async Task Rename_PreviewReplacesInStemThenPrefixes_LeadingDotNameKeptWhole_ApplyRenames()
     {
         var dir = TestEnvironment.NewDir("rename");
-        foreach (var name in new[] { "data.a.txt", ".gitignore", "keep.md" })
+        // The extension, the prefix and a leading-dot name all hold the replaced letter, so each rule shows.
+        foreach (var name in new[] { "data.a.dat", ".gitattributes", "keep.md" })
             File.WriteAllText(Path.Combine(dir, name), name);
         var vm = NewViewModel();
         vm.RenameDir = dir;
         vm.ReplaceFrom = "a";
         vm.ReplaceTo = "A";
-        vm.Prefix = "x_";
+        vm.Prefix = "a_";
 
         await vm.GenerateRenamePreviewCommand.ExecuteAsync(null);
         var map = vm.RenamePreviews.ToDictionary(p => p.OldName, p => p.NewName);
-        Assert.Equal("x_dAtA.A.txt", map["data.a.txt"]);
-        Assert.Equal("x_.gitignore", map[".gitignore"]);
-        Assert.Equal("x_keep.md", map["keep.md"]);
+        Assert.Equal("a_dAtA.A.dat", map["data.a.dat"]);
+        Assert.Equal("a_.gitAttributes", map[".gitattributes"]);
+        Assert.Equal("a_keep.md", map["keep.md"]);
 
         await vm.ApplyRenameCommand.ExecuteAsync(null);
-        Assert.Equal(new[] { "x_.gitignore", "x_dAtA.A.txt", "x_keep.md" },
+        Assert.Equal(new[] { "a_.gitAttributes", "a_dAtA.A.dat", "a_keep.md" },
             Directory.GetFiles(dir).Select(Path.GetFileName).Order());
         Assert.Empty(vm.RenamePreviews);
 

@@ -69,12 +69,11 @@ public class NetworkTests
         Assert.False(service.StartShare(Path.Combine(dir, "missing")));
 
         Assert.True(service.StartShare(dir));
+        // The share listens on every interface; the test reaches it on loopback only.
+        var local = $"http://127.0.0.1:{new Uri(service.ShareUrl).Port}/";
+        using var http = new HttpClient();
         try
         {
-            // The share listens on every interface; the test reaches it on loopback only.
-            var port = new Uri(service.ShareUrl).Port;
-            var local = $"http://127.0.0.1:{port}/";
-            using var http = new HttpClient();
             Assert.Contains("报告.txt", await http.GetStringAsync(local));
             Assert.Equal("shared text", await http.GetStringAsync(local + Uri.EscapeDataString("报告.txt")));
             var escape = await http.GetAsync(local + "..%2Foutside.txt");
@@ -82,6 +81,7 @@ public class NetworkTests
         }
         finally { service.StopShare(); }
         Assert.Equal("", service.ShareUrl);
+        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(local));
     }
 
     [Fact]

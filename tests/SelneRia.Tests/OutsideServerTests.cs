@@ -48,7 +48,7 @@ public class OutsideServerTests
 
             var token = await CreateUserAsync(center, 10,
                 new { resource = "free_op", free = 5, used = 0, coin_price = 2 },
-                new { resource = "paid_op", free = 1, used = 1, coin_price = 3 },
+                new { resource = "paid_op", free = 1, used = 1, coin_price = 10 },
                 new { resource = "dear_op", free = 0, used = 0, coin_price = 50 },
                 new { resource = "off_op", free = 0, used = 0, coin_price = 50, enabled = false });
             Assert.False(await account.LoginByJwtAsync("not-a-token"));
@@ -60,15 +60,16 @@ public class OutsideServerTests
             d = await guard.CheckAsync("off_op", "已关闭");
             Assert.True(d.CanUse && d.Free);
             d = await guard.CheckAsync("paid_op", "收费");
+            // A price equal to the whole balance can still be paid.
             Assert.True(d.CanUse && d.NeedCharge);
-            Assert.Equal(3, d.Price);
+            Assert.Equal(10, d.Price);
             d = await guard.CheckAsync("dear_op", "太贵");
             Assert.True(d.Insufficient && !d.CanUse);
 
-            Assert.Equal(7, await guard.ConsumeAsync("paid_op", "ref-1", "收费"));
-            Assert.Equal(7, await guard.ConsumeAsync("free_op", "ref-2", "免费"));
+            Assert.Equal(0, await guard.ConsumeAsync("paid_op", "ref-1", "收费"));
+            Assert.Equal(0, await guard.ConsumeAsync("free_op", "ref-2", "免费"));
             await Assert.ThrowsAsync<WelbenoCenterException>(() => guard.ConsumeAsync("dear_op", "ref-3", "太贵"));
-            Assert.Equal(7, account.Balance);
+            Assert.Equal(0, account.Balance);
             Assert.Equal(1, account.QuotaFor("free_op")!.Used);
         }
         finally { account.Logout(); }

@@ -55,6 +55,8 @@ public class SystemToolTests
     public void Log_WritesTodaysFile_WithLevelsAndExceptionType()
     {
         var log = new LogService();
+        // An older day's file, so the newest-first order of LogFiles shows.
+        File.WriteAllText(Path.Combine(log.LogDirectory, "app-20200101.log"), "");
         log.Info("程序启动");
         log.Error("未处理的异常", new InvalidOperationException("boom"));
 
