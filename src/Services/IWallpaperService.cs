@@ -3,7 +3,6 @@ namespace SelneRia.Services;
 public class WallpaperCategory
 {
     public string Name { get; set; } = "";
-    public int Count { get; set; }
 }
 
 public class WallpaperInfo

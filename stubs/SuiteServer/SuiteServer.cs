@@ -179,7 +179,7 @@ public class SuiteServer : IDisposable
         {
             var cats = Directory.Exists(_wallpapersDir)
                 ? Directory.GetDirectories(_wallpapersDir).Order()
-                    .Select(d => new { name = Path.GetFileName(d), count = Images(d).Count() })
+                    .Select(d => new { name = Path.GetFileName(d) })
                     .ToList()
                 : [];
             await WriteJsonAsync(ctx, 200, cats);

@@ -96,7 +96,6 @@ public class OutsideServerTests
         var service = new WallpaperService();
         var cats = await service.GetCategoriesAsync();
         Assert.Equal(new[] { "简约", "风景" }, cats.Select(c => c.Name).Order());
-        Assert.Equal(1, cats.Single(c => c.Name == "风景").Count);
 
         var list = await service.GetWallpapersAsync("风景");
         var lake = Assert.Single(list);
