@@ -10,7 +10,7 @@ public class OptimizeService
     private readonly IStartupManagerService _startupService;
 
     [DllImport("kernel32.dll")]
-    private static extern bool SetProcessWorkingSetSize(IntPtr proc, int min, int max);
+    private static extern bool SetProcessWorkingSetSize(IntPtr proc, nint min, nint max);
 
     public OptimizeService(ISystemCleanService cleanService, IStartupManagerService startupService)
     {

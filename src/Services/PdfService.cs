@@ -126,7 +126,7 @@ public class PdfService : IPdfService
             var pdfDocument = new PdfDocument();
             var page = pdfDocument.AddPage();
             var gfx = XGraphics.FromPdfPage(page);
-            var font = new XFont("Arial", 12);
+            var font = new XFont("SimHei", 12);
             var brush = XBrushes.Black;
             var y = 50;
             var lineHeight = 20;
@@ -160,7 +160,7 @@ public class PdfService : IPdfService
         return Task.Run(() =>
         {
             using var document = PdfReader.Open(pdfPath, PdfDocumentOpenMode.Modify);
-            var font = new XFont("Arial", 30, XFontStyle.Bold);
+            var font = new XFont("SimHei", 30, XFontStyle.Bold);
             // An alpha of 45 out of 255 makes the grey text mostly transparent.
             var brush = new XSolidBrush(XColor.FromArgb(45, 110, 110, 110));
             

@@ -253,10 +253,10 @@ namespace SelneRia.Services
         private static string ParsePath(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
-            string p = raw.Trim().Trim('"');
+            string p = raw.Trim();
             int comma = p.IndexOf(',');
-            // A comma at index 0 is kept as-is; e.g. "\"C:\\a\\b.exe\",0" gives "C:\\a\\b.exe".
-            return comma > 0 ? p.Substring(0, comma) : p;
+            // A comma at index 0 is kept as-is; the index is cut before the quotes, e.g. "\"C:\\a\\b.exe\",0" gives "C:\\a\\b.exe".
+            return (comma > 0 ? p.Substring(0, comma) : p).Trim('"');
         }
     }
 }

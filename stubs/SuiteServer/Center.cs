@@ -1,7 +1,7 @@
 // Stand-in for the maker's account/billing centre (葫芦中心), which cannot be had here. Written from
 // the app's calls (WelbenoCenterService signs, WelbenoAccountService posts the actions), not from any
 // real server. Nobody exists by default and nobody can sign in through auth/poll, so every charged
-// job stops at the login request; only tests create users, through test/create_user.
+// job stops at the login request; only tests create users, by calling SuiteServer.CreateUser in-process.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -13,7 +13,7 @@ internal class Center(string serverKey)
 {
     private class Quota
     {
-        public string Resource = "", Unit = "次", Cycle = "day", CycleKey = "";
+        public string Resource = "";
         public long Free, Used;
         public int CoinPrice;
         public bool Enabled;
@@ -56,7 +56,6 @@ internal class Center(string serverKey)
                 "auth/check" => Check(req),
                 "quota/record" => Record(req),
                 "auth/poll" => new JsonObject { ["ok"] = true, ["pending"] = true },
-                "test/create_user" => CreateUser(req),
                 _ => null,
             };
         }
@@ -85,7 +84,7 @@ internal class Center(string serverKey)
         {
             quotas.Add(new JsonObject
             {
-                ["resource"] = q.Resource, ["unit"] = q.Unit, ["cycle"] = q.Cycle, ["cycle_key"] = q.CycleKey,
+                ["resource"] = q.Resource, ["unit"] = "次", ["cycle"] = "day", ["cycle_key"] = DateTime.Now.ToString("yyyy-MM-dd"),
                 ["free"] = q.Free, ["used"] = q.Used,
                 ["remaining"] = Math.Max(0, q.Free - q.Used), ["over"] = Math.Max(0, q.Used - q.Free),
                 ["coin_price"] = q.CoinPrice, ["enabled"] = q.Enabled,
@@ -116,37 +115,29 @@ internal class Center(string serverKey)
     }
 
     /// <summary>
-    /// Test-only action: the app never posts it. Creates a signed-in user with a new random token;
-    /// a quota's unit and cycle are optional, the cycle key is the current day or month.
+    /// Test-only, called in-process (never an HTTP action): creates a signed-in user with a new
+    /// random token and daily quotas, and returns the token.
     /// </summary>
-    private JsonObject CreateUser(JsonObject req)
+    public string CreateUser(string username, string nickname, int balance,
+        IEnumerable<(string Resource, long Free, long Used, int CoinPrice, bool Enabled)> quotas)
     {
-        var u = new User
+        lock (_lock)
         {
-            Id = _nextId++,
-            Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant(),
-            Username = req["username"]?.GetValue<string>() ?? "",
-            Nickname = req["nickname"]?.GetValue<string>() ?? "",
-            Balance = req["balance"]?.GetValue<int>() ?? 0,
-        };
-        foreach (var n in req["quotas"]?.AsArray() ?? [])
-        {
-            if (n is not JsonObject o) continue;
-            var cycle = o["cycle"]?.GetValue<string>() ?? "day";
-            u.Quotas.Add(new Quota
+            var u = new User
             {
-                Resource = o["resource"]?.GetValue<string>() ?? "",
-                Unit = o["unit"]?.GetValue<string>() ?? "次",
-                Cycle = cycle,
-                CycleKey = DateTime.Now.ToString(cycle == "month" ? "yyyy-MM" : "yyyy-MM-dd"),
-                Free = o["free"]?.GetValue<long>() ?? 0,
-                Used = o["used"]?.GetValue<long>() ?? 0,
-                CoinPrice = o["coin_price"]?.GetValue<int>() ?? 0,
-                Enabled = o["enabled"]?.GetValue<bool>() ?? true,
-            });
+                Id = _nextId++,
+                Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant(),
+                Username = username,
+                Nickname = nickname,
+                Balance = balance,
+                Quotas = quotas.Select(q => new Quota
+                {
+                    Resource = q.Resource, Free = q.Free, Used = q.Used, CoinPrice = q.CoinPrice, Enabled = q.Enabled,
+                }).ToList(),
+            };
+            _byToken[u.Token] = u;
+            _byId[u.Id] = u;
+            return u.Token;
         }
-        _byToken[u.Token] = u;
-        _byId[u.Id] = u;
-        return new JsonObject { ["ok"] = true, ["welbeno_token"] = u.Token, ["user_id"] = u.Id };
     }
 }

@@ -1,10 +1,10 @@
 // Stand-in for the servers of SelneRia's maker that cannot be had here: the account/billing centre
 // (/center/), the update feed (/update/) and the wallpaper catalog (/wallpaper/). Written from the
 // app's own calls (WelbenoCenterService, UpdateService, WallpaperService), not from any real server.
+// Users exist only when a test creates them in-process through CreateUser; no HTTP action makes one.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -17,7 +17,6 @@ namespace SelneRia.Stubs;
 public class SuiteServer : IDisposable
 {
     private static readonly string[] ImageExtensions = [".jpg", ".jpeg", ".png", ".bmp"];
-    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly string _releasesDir;
     private readonly string _wallpapersDir;
@@ -36,9 +35,9 @@ public class SuiteServer : IDisposable
 
     /// <summary>
     /// Port 0 picks a free loopback port: a TcpListener bound to 127.0.0.1:0 learns one and releases
-    /// it, then HttpListener takes it. Returns the port in use.
+    /// it, then HttpListener takes it.
     /// </summary>
-    public int Start(int port = 0)
+    public void Start(int port = 0)
     {
         if (port == 0)
         {
@@ -52,19 +51,14 @@ public class SuiteServer : IDisposable
         _listener.Prefixes.Add(BaseUrl);
         _listener.Start();
         _ = AcceptLoopAsync(_listener);
-        return port;
     }
 
-    public void Stop()
-    {
-        var l = _listener;
-        _listener = null;
-        if (l == null) return;
-        try { l.Stop(); } catch (ObjectDisposedException) { }
-        l.Close();
-    }
+    /// <summary>Test-only: a signed-in user with a balance and quotas; returns its token.</summary>
+    public string CreateUser(string username, string nickname, int balance,
+        params (string Resource, long Free, long Used, int CoinPrice, bool Enabled)[] quotas)
+        => _center.CreateUser(username, nickname, balance, quotas);
 
-    public void Dispose() => Stop();
+    public void Dispose() => _listener?.Close();
 
     private async Task AcceptLoopAsync(HttpListener listener)
     {
@@ -82,7 +76,7 @@ public class SuiteServer : IDisposable
         try
         {
             var path = ctx.Request.Url!.AbsolutePath;
-            if (path == "/center/" || path == "/center")
+            if (path == "/center/")
                 await HandleCenterAsync(ctx);
             else if (path.StartsWith("/update/"))
                 await HandleUpdateAsync(ctx, path["/update/".Length..]);
@@ -100,8 +94,8 @@ public class SuiteServer : IDisposable
     // ---------- 授权中心 ----------
 
     /// <summary>
-    /// The action is the "r" query value with its "open/" prefix removed; every action, the
-    /// test-only one included, must carry the client's HMAC signature of the raw body.
+    /// The action is the "r" query value with its "open/" prefix removed; every action must carry
+    /// the client's HMAC signature of the raw body.
     /// </summary>
     private async Task HandleCenterAsync(HttpListenerContext ctx)
     {
@@ -110,7 +104,7 @@ public class SuiteServer : IDisposable
         using (var reader = new StreamReader(req.InputStream, Encoding.UTF8))
             body = await reader.ReadToEndAsync();
 
-        if (req.HttpMethod != "POST" || !_center.SignatureValid(
+        if (!_center.SignatureValid(
                 req.Headers["X-Welbeno-Timestamp"], req.Headers["X-Welbeno-Nonce"], body, req.Headers["X-Welbeno-Sign"]))
         {
             await WriteJsonAsync(ctx, 401, new { msg = "签名无效" });
@@ -148,7 +142,7 @@ public class SuiteServer : IDisposable
             await WriteJsonAsync(ctx, 200, new
             {
                 version,
-                release_notes = $"SelneRia {version}",
+                release_notes = "",
                 download_url = BaseUrl + "update/files/" + Uri.EscapeDataString(newest.File),
                 file_name = newest.File,
             });
@@ -234,9 +228,8 @@ public class SuiteServer : IDisposable
 
     private static async Task WriteJsonAsync(HttpListenerContext ctx, int status, object body)
     {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), JsonOptions);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(body, body.GetType());
         ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json; charset=utf-8";
         ctx.Response.ContentLength64 = bytes.Length;
         await ctx.Response.OutputStream.WriteAsync(bytes);
         ctx.Response.Close();
@@ -244,14 +237,6 @@ public class SuiteServer : IDisposable
 
     private static async Task WriteFileAsync(HttpListenerContext ctx, string file)
     {
-        ctx.Response.ContentType = Path.GetExtension(file).ToLowerInvariant() switch
-        {
-            ".png" => "image/png",
-            ".jpg" or ".jpeg" => "image/jpeg",
-            ".bmp" => "image/bmp",
-            ".zip" => "application/zip",
-            _ => "application/octet-stream",
-        };
         await using var fs = File.OpenRead(file);
         ctx.Response.ContentLength64 = fs.Length;
         await fs.CopyToAsync(ctx.Response.OutputStream);

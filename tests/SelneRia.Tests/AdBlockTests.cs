@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J5 ad block: rules through the view model, hosts counting and rule import.</summary>
+/// <summary>Ad block: rules through the view model, hosts counting and rule import.</summary>
 public class AdBlockTests
 {
     private static readonly string DataDir = Path.Combine(

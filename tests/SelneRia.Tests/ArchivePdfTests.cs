@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J6 archives and J7 PDF tools.</summary>
+/// <summary>Archives and PDF tools.</summary>
 public class ArchivePdfTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J3 system clean, J13 large files and J14 disk space.</summary>
+/// <summary>System clean, large files and disk space.</summary>
 public class CleaningTests
 {
     private static string WriteFile(string dir, string name, int bytes, DateTime? written = null)

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J17 file tools: the view model's duplicate scan and batch rename, and the service's shred and organise.</summary>
+/// <summary>File tools: the view model's duplicate scan and batch rename, and the service's shred and organise.</summary>
 public class FileToolTests
 {
     private static FileToolViewModel NewViewModel() =>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J15 network tool and J20 network security (LAN share on loopback, privacy traces).</summary>
+/// <summary>Network tool and network security (LAN share on loopback, privacy traces).</summary>
 public class NetworkTests
 {
     [Fact]

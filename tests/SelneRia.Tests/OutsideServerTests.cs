@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J1 update prompt, J2 account and charge gate, J8 wallpapers: the app's services against the stand-in.</summary>
+/// <summary>Update prompt, account and charge gate, wallpapers: the app's services against the stand-in.</summary>
 public class OutsideServerTests
 {
     [Fact]
@@ -26,13 +26,6 @@ public class OutsideServerTests
         Assert.Equal("package", File.ReadAllText(saved));
     }
 
-    /// <summary>Creates a signed-in user through the stand-in's test-only action, signed by the app's own client.</summary>
-    private static async Task<string> CreateUserAsync(IWelbenoCenterService center, int balance, params object[] quotas)
-    {
-        var r = await center.PostAsync("test/create_user", new { username = "tester", nickname = "测试", balance, quotas });
-        return r["welbeno_token"]!.GetValue<string>();
-    }
-
     [Fact]
     public async Task ChargeGuard_NeedsLogin_ThenFreeChargeAndInsufficient_AndConsumeTakesCoins()
     {
@@ -46,11 +39,9 @@ public class OutsideServerTests
             Assert.True(d.NeedLogin);
             Assert.False(d.CanUse);
 
-            var token = await CreateUserAsync(center, 10,
-                new { resource = "free_op", free = 5, used = 0, coin_price = 2 },
-                new { resource = "paid_op", free = 1, used = 1, coin_price = 10 },
-                new { resource = "dear_op", free = 0, used = 0, coin_price = 50 },
-                new { resource = "off_op", free = 0, used = 0, coin_price = 50, enabled = false });
+            var token = stand.Server.CreateUser("tester", "测试", 10,
+                ("free_op", 5, 0, 2, true), ("paid_op", 1, 1, 10, true),
+                ("dear_op", 0, 0, 50, true), ("off_op", 0, 0, 50, false));
             Assert.False(await account.LoginByJwtAsync("not-a-token"));
             Assert.True(await account.LoginByJwtAsync(token));
             Assert.Equal(10, account.Balance);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SelneRia.Tests;
 
-/// <summary>J9 startup folder items, J11 settings and logs, J12 processes, J18 quick launch.</summary>
+/// <summary>Startup folder items, settings and logs, processes, quick launch.</summary>
 public class SystemToolTests
 {
     [Fact]

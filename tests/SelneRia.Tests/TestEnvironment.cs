@@ -8,7 +8,8 @@ namespace SelneRia.Tests;
 
 /// <summary>
 /// Points HOME, the XDG folders and the working folder at a fresh temp folder before any app code
-/// runs, so no test touches the user's own folders, settings or a real hosts file.
+/// runs, so no test touches the user's own folders, settings or a real hosts file. Windows ignores
+/// those variables, so there the run stops before any test.
 /// </summary>
 internal static class TestEnvironment
 {
@@ -17,6 +18,12 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
+        if (OperatingSystem.IsWindows())
+        {
+            Console.Error.WriteLine("SelneRia.Tests run on Linux only (as CI does): on Windows they would write the real "
+                + "hosts file, settings, AppData, Recent folder and desktop wallpaper.");
+            Environment.Exit(1);
+        }
         Root = Path.Combine(Path.GetTempPath(), "selneria-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("HOME", Root);
