@@ -98,13 +98,18 @@ namespace SelneRia.Services
     }
 
     /// <summary>
-    /// Disk tool and disk space analysis. Every walk is iterative and skips folders it cannot list
-    /// as well as links (junctions and symlinks), so a link pointing back up the tree cannot loop
-    /// and a linked folder is never counted or deleted twice. No Windows-only calls are made here.
+    /// Disk tool and disk space analysis. Every walk skips folders it cannot list as well as links
+    /// (junctions and symlinks), so a link pointing back up the tree cannot loop and a linked
+    /// folder is never counted or deleted twice. No Windows-only calls are made here.
     /// </summary>
     public class CleanerService : IDiskToolService, IDiskSpaceService
     {
         private readonly ISoftwareManagerService _software;
+
+        private static readonly EnumerationOptions Walk = new()
+        {
+            RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint
+        };
 
         /// <summary>
         /// Folders under AppData that belong to Windows itself (or to this app) and are never
@@ -144,25 +149,13 @@ namespace SelneRia.Services
             {
                 long minBytes = minSizeMb * 1024L * 1024;
                 var found = new List<LargeFileInfo>();
-                var stack = new Stack<string>();
-                stack.Push(root);
                 int scanned = 0;
-                while (stack.Count > 0)
+                foreach (var f in new DirectoryInfo(root).EnumerateFiles("*", Walk))
                 {
                     token.ThrowIfCancellationRequested();
-                    if (!TryList(stack.Pop(), out var files, out var subDirs)) continue;
-                    foreach (var f in files)
-                    {
-                        try
-                        {
-                            if (f.Length >= minBytes)
-                                found.Add(new LargeFileInfo { Name = f.Name, Path = f.FullName, SizeBytes = f.Length });
-                        }
-                        catch { }
-                        if (++scanned % 1000 == 0) progress.Report(scanned);
-                    }
-                    foreach (var d in subDirs)
-                        if (!IsLink(d)) stack.Push(d.FullName);
+                    if (f.Length >= minBytes)
+                        found.Add(new LargeFileInfo { Name = f.Name, Path = f.FullName, SizeBytes = f.Length });
+                    if (++scanned % 1000 == 0) progress.Report(scanned);
                 }
                 progress.Report(scanned);
                 return found.OrderByDescending(f => f.SizeBytes).Take(top).ToList();
@@ -252,10 +245,9 @@ namespace SelneRia.Services
 
                 var targets = new List<SpaceTarget>();
                 int done = 0;
-                foreach (var root in new[] { roaming, local }.Where(r => r != "").Distinct())
+                foreach (var root in new[] { roaming, local }.Where(Directory.Exists).Distinct())
                 {
-                    if (!TryList(root, out _, out var folders)) continue;
-                    foreach (var folder in folders)
+                    foreach (var folder in new DirectoryInfo(root).GetDirectories())
                     {
                         token.ThrowIfCancellationRequested();
                         var name = folder.Name;
@@ -349,82 +341,36 @@ namespace SelneRia.Services
 
         private static bool IsLink(FileSystemInfo info) => (info.Attributes & FileAttributes.ReparsePoint) != 0;
 
-        /// <summary>False when the folder cannot be listed, so the caller skips it.</summary>
-        private static bool TryList(string dir, out FileInfo[] files, out DirectoryInfo[] subDirs)
-        {
-            try
-            {
-                var info = new DirectoryInfo(dir);
-                files = info.GetFiles();
-                subDirs = info.GetDirectories();
-                return true;
-            }
-            catch
-            {
-                files = Array.Empty<FileInfo>();
-                subDirs = Array.Empty<DirectoryInfo>();
-                return false;
-            }
-        }
-
-        private static long GetDirectorySize(string root, CancellationToken token)
-        {
-            long size = 0;
-            var stack = new Stack<string>();
-            stack.Push(root);
-            while (stack.Count > 0)
+        private static long GetDirectorySize(string root, CancellationToken token) =>
+            new DirectoryInfo(root).EnumerateFiles("*", Walk).Sum(f =>
             {
                 token.ThrowIfCancellationRequested();
-                if (!TryList(stack.Pop(), out var files, out var subDirs)) continue;
-                foreach (var f in files)
-                {
-                    try { size += f.Length; } catch { }
-                }
-                foreach (var d in subDirs)
-                    if (!IsLink(d)) stack.Push(d.FullName);
-            }
-            return size;
-        }
+                return f.Length;
+            });
 
         /// <summary>
         /// Deletes every file it can, then the emptied folders deepest first (a folder still
-        /// holding a locked file stays). Links are removed as links without touching what they
-        /// point to. Returns the bytes of the files actually deleted.
+        /// holding a locked file or a link stays; what a link points to is never touched).
+        /// Returns the bytes of the files actually deleted.
         /// </summary>
         private static long DeleteTree(string root, bool keepRoot)
         {
             long freed = 0;
-            // Filled parent before child, so walking it backwards removes children first.
-            var dirs = new List<string>();
-            var stack = new Stack<string>();
-            stack.Push(root);
-            while (stack.Count > 0)
+            foreach (var f in new DirectoryInfo(root).EnumerateFiles("*", Walk))
             {
-                var dir = stack.Pop();
-                dirs.Add(dir);
-                if (!TryList(dir, out var files, out var subDirs)) continue;
-                foreach (var f in files)
+                try
                 {
-                    try
-                    {
-                        var length = f.Length;
-                        f.Delete();
-                        freed += length;
-                    }
-                    catch { }
+                    var length = f.Length;
+                    f.Delete();
+                    freed += length;
                 }
-                foreach (var d in subDirs)
-                {
-                    if (IsLink(d))
-                    {
-                        try { d.Delete(); } catch { }
-                    }
-                    else stack.Push(d.FullName);
-                }
+                catch { }
             }
-            for (int i = dirs.Count - 1; i >= (keepRoot ? 1 : 0); i--)
+            var dirs = Directory.EnumerateDirectories(root, "*", Walk).OrderByDescending(d => d.Length).ToList();
+            if (!keepRoot) dirs.Add(root);
+            foreach (var dir in dirs)
             {
-                try { Directory.Delete(dirs[i]); } catch { }
+                try { Directory.Delete(dir); } catch { }
             }
             return freed;
         }

@@ -43,16 +43,12 @@ public class UpdateService : IUpdateService
     }
 
     /// <summary>
-    /// Saves the package as saveDir\FileName; when the feed gave no file name, the last segment of
-    /// the download URL is used. An existing file of that name is overwritten.
+    /// Saves the package as saveDir\FileName; an existing file of that name is overwritten.
     /// </summary>
     public async Task<string> DownloadUpdateAsync(UpdateInfo info, string saveDir)
     {
         Directory.CreateDirectory(saveDir);
-        var name = string.IsNullOrEmpty(info.FileName)
-            ? Path.GetFileName(Uri.UnescapeDataString(new Uri(info.DownloadUrl).AbsolutePath))
-            : info.FileName;
-        var path = Path.GetFullPath(Path.Combine(saveDir, name));
+        var path = Path.GetFullPath(Path.Combine(saveDir, info.FileName));
 
         using var resp = await _http.GetAsync(info.DownloadUrl, HttpCompletionOption.ResponseHeadersRead);
         resp.EnsureSuccessStatusCode();
