@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Input;
 using SelneRia.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,7 +13,4 @@ public partial class FloatingMonitorWindow : Window
         // its figures move only while that page's timer runs.
         DataContext = App.CurrentHost.Services.GetRequiredService<SystemMonitorViewModel>();
     }
-
-    /// <summary>Dragging anywhere on the window moves it.</summary>
-    private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => DragMove();
 }
