@@ -25,6 +25,8 @@ public class AdBlockService : IAdBlockService
         // Path resolves under the system directory, e.g. C:\Windows\System32\drivers\etc\hosts.
         _hostsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers", "etc", "hosts");
         LoadRules();
+        // The hosts file keeps the block across restarts, so its marked block is what says blocking is on.
+        _isEnabled = CountHostsEntries() > 0;
     }
 
     public Task<bool> IsEnabledAsync() => Task.FromResult(_isEnabled);
@@ -147,9 +149,9 @@ public class AdBlockService : IAdBlockService
     {
         return Task.Run(() =>
         {
-            // This default path is the same file BackupHostsFile keeps, so an explicit backup here
-            // overwrites the pre-enable snapshot.
-            backupPath ??= Path.Combine(_dataDir, "hosts.backup");
+            // The default is a file of its own: hosts.backup is the pre-enable snapshot that
+            // disabling restores, and a manual backup must not replace it.
+            backupPath ??= Path.Combine(_dataDir, "hosts.manual.backup");
             File.Copy(_hostsFilePath, backupPath, overwrite: true);
             return backupPath;
         });
@@ -159,7 +161,7 @@ public class AdBlockService : IAdBlockService
     {
         return Task.Run(() =>
         {
-            backupPath ??= Path.Combine(_dataDir, "hosts.backup");
+            backupPath ??= Path.Combine(_dataDir, "hosts.manual.backup");
             if (File.Exists(backupPath))
             {
                 File.Copy(backupPath, _hostsFilePath, overwrite: true);
@@ -313,7 +315,7 @@ public class AdBlockService : IAdBlockService
     {
         try
         {
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {

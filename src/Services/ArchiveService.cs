@@ -13,7 +13,7 @@ public class ArchiveService : IArchiveService
         Directory.CreateDirectory(extractPath);
         string baseFull = Path.GetFullPath(extractPath);
         string basePrefix = Path.EndsInDirectorySeparator(baseFull) ? baseFull : baseFull + Path.DirectorySeparatorChar;
-        using var archive = ArchiveFactory.Open(archivePath);
+        using var archive = ArchiveFactory.OpenArchive(archivePath);
         int total = archive.Entries.Count(e => !e.IsDirectory);
         int done = 0;
         foreach (var entry in archive.Entries)
@@ -62,25 +62,25 @@ public class ArchiveService : IArchiveService
                 _ => CompressionType.Deflate,
             };
 
-            using var archive = ArchiveFactory.Create(archiveType);
+            // 直接写入目标文件路径
+            // The writer, unlike a writable archive, can also write 7z.
+            using var fs = File.Create(archivePath);
+            using var writer = WriterFactory.OpenWriter(fs, archiveType, new WriterOptions(compression));
             int total = files.Count;
             int done = 0;
             foreach (var (name, full) in files)
             {
-                archive.AddEntry(name, full);
+                writer.Write(name, full);
                 done++;
                 progress.Report(done * 100.0 / total);
             }
-            // 直接写入目标文件路径
-            using var fs = File.Create(archivePath);
-            archive.SaveTo(fs, new WriterOptions(compression));
             progress.Report(100);
         });
 
     public Task<List<ArchiveEntry>> ListContentsAsync(string archivePath) => Task.Run(() =>
     {
         var list = new List<ArchiveEntry>();
-        using var archive = ArchiveFactory.Open(archivePath);
+        using var archive = ArchiveFactory.OpenArchive(archivePath);
         foreach (var e in archive.Entries)
         {
             list.Add(new ArchiveEntry

@@ -55,7 +55,8 @@ public partial class ClippyService : ObservableObject, IDisposable
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     Items.Insert(0, new ClippyItem { Id = _seq, Text = text, Time = DateTime.Now });
-                    while (Items.Count > MaxItems) Items.RemoveAt(Items.Count - 1);
+                    // Pinned items are never trimmed: the oldest unpinned one goes.
+                    while (Items.Count > MaxItems && Items.LastOrDefault(i => !i.Pinned) is { } old) Items.Remove(old);
                     Status = $"已记录 {Items.Count} 条";
                     SavePersisted();
                 });
@@ -67,11 +68,12 @@ public partial class ClippyService : ObservableObject, IDisposable
     /// <summary>把某条放回剪贴板（一键复制）</summary>
     public void CopyToClipboard(ClippyItem item)
     {
-        try { Clipboard.SetText(item.Text); _lastText = item.Text; Status = "已复制到剪贴板"; } catch { }
+        try { Clipboard.SetText(item.Text); _lastText = item.Text; Status = "已复制到剪贴板"; } catch { Status = "复制失败：剪贴板被其他程序占用"; }
     }
 
-    public void TogglePin(ClippyItem item) { item.Pinned = !item.Pinned; SavePersisted(); }
-    public void Clear() { Items.Clear(); _lastText = ""; Status = "已清空"; SavePersisted(); }
+    /// <summary>Pinning moves the item to the top; Clear keeps pinned items.</summary>
+    public void TogglePin(ClippyItem item) { item.Pinned = !item.Pinned; if (item.Pinned) Items.Move(Items.IndexOf(item), 0); SavePersisted(); }
+    public void Clear() { foreach (var i in Items.Where(i => !i.Pinned).ToList()) Items.Remove(i); _lastText = ""; Status = "已清空"; SavePersisted(); }
     public void SetWatching(bool on) { IsWatching = on; Status = on ? "监听中" : "已暂停"; }
 
     private void SavePersisted()

@@ -78,7 +78,10 @@ public class ContextMenuService
                 item.Source == "HKCU" ? RegistryHive.CurrentUser : RegistryHive.LocalMachine,
                 RegistryView.Default).OpenSubKey(ClassesRoot + item.RootPath, true);
             if (parent == null) return false;
-            RenameSubKey(parent, item.Name, item.Name + HiddenSuffix + (DateTime.Now.Ticks % 10000));
+            string hidden = item.Name + HiddenSuffix + (DateTime.Now.Ticks % 10000);
+            RenameSubKey(parent, item.Name, hidden);
+            // Explorer shows every subkey of shell as a verb whatever its name; LegacyDisable hides it.
+            using (var key = parent.OpenSubKey(hidden, true)) key?.SetValue("LegacyDisable", "");
             return true;
         }
         catch (UnauthorizedAccessException)
@@ -100,12 +103,13 @@ public class ContextMenuService
                 item.Source == "HKCU" ? RegistryHive.CurrentUser : RegistryHive.LocalMachine,
                 RegistryView.Default).OpenSubKey(ClassesRoot + item.RootPath, true);
             if (parent == null) return false;
-            // 先找到最近的备份子项
+            // 找到所选项的备份子项
             foreach (var n in parent.GetSubKeyNames())
             {
-                if (n.StartsWith(display + HiddenSuffix, StringComparison.OrdinalIgnoreCase) && n != display)
+                if (n.Equals(item.Name, StringComparison.OrdinalIgnoreCase) && n != display)
                 {
                     RenameSubKey(parent, n, display);
+                    using (var key = parent.OpenSubKey(display, true)) key?.DeleteValue("LegacyDisable", false);
                     return true;
                 }
             }
@@ -151,7 +155,8 @@ public class ContextMenuService
                     .CreateSubKey(ClassesRoot + root + @"\WelbenoOpen", true);
                 shellKey.SetValue(null, label);
                 using var cmd = shellKey.CreateSubKey("command");
-                cmd.SetValue(null, $"\"{bin}\" \"%1\"");
+                // On a folder background %1 is empty; %V carries the folder that was clicked.
+                cmd.SetValue(null, $"\"{bin}\" \"{(root.StartsWith(@"Directory\Background") ? "%V" : "%1")}\"");
             }
             return true;
         }
@@ -184,8 +189,8 @@ public class ContextMenuService
     /// <summary>重命名子键（.NET 没提供直接改名 API：复制到新名 → 删除旧名）。</summary>
     private static void RenameSubKey(RegistryKey parent, string oldName, string newName)
     {
-        var src = parent.OpenSubKey(oldName, false)!;
-        CopySubKeyTree(src, parent, newName);
+        using (var src = parent.OpenSubKey(oldName, false)!)
+            CopySubKeyTree(src, parent, newName);
         parent.DeleteSubKeyTree(oldName, false);
     }
 
@@ -194,9 +199,10 @@ public class ContextMenuService
     {
         if (src == null) return;
         using var dst = destParent.CreateSubKey(destName, true)!;
+        // Values are copied unexpanded and with their own kind, so REG_EXPAND_SZ stays as written.
         foreach (var v in src.GetValueNames())
-            if (src.GetValue(v) is { } val) dst.SetValue(v, val);
+            if (src.GetValue(v, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is { } val) dst.SetValue(v, val, src.GetValueKind(v));
         foreach (var sub in src.GetSubKeyNames())
-            CopySubKeyTree(src.OpenSubKey(sub), dst, sub);
+            using (var child = src.OpenSubKey(sub)) CopySubKeyTree(child, dst, sub);
     }
 }

@@ -142,7 +142,7 @@ public class FileToolService : IFileToolService
         // Opened write-only in Open mode, so the file is neither truncated nor created.
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Write);
         var buffer = new byte[bufSize];
-        var random = RandomNumberGenerator.Create();
+        using var random = RandomNumberGenerator.Create();
         for (int pass = 0; pass < 3; pass++)
         {
             fs.Position = 0;
@@ -165,6 +165,8 @@ public class FileToolService : IFileToolService
             // rewinds and writes over it.
             fs.Flush();
         }
+        // Closed before the delete: Windows refuses to delete a file that is still open.
+        fs.Dispose();
         File.Delete(path);
     }
 

@@ -11,6 +11,8 @@ public class InstalledSoftware
     public long EstimatedSize { get; set; }
     public string IconPath { get; set; } = "";
     public string Category { get; set; } = "";
+    /// <summary>Read from the current user's Uninstall key, which any program of the user may write.</summary>
+    public bool IsPerUser { get; set; }
 }
 
 public class SoftwareUpdate

@@ -102,8 +102,9 @@ public class OptimizeService
             for (var i = log.Entries.Count - 1; i >= 0 && i > log.Entries.Count - 120; i--)
             {
                 var e = log.Entries[i];
-                if (e.InstanceId == 6005) start = e.TimeGenerated;
-                if (e.InstanceId == 6006) end = e.TimeGenerated;
+                // InstanceId carries the qualifier bits above the low 16, which hold the event number.
+                if ((e.InstanceId & 0xFFFF) == 6005) start = e.TimeGenerated;
+                if ((e.InstanceId & 0xFFFF) == 6006) end = e.TimeGenerated;
             }
             // The boot time counts only when a startup event follows a shutdown event. Values
             // under 5 seconds are raised to 5.
@@ -149,8 +150,9 @@ public class OptimizeService
             // settings change and the start of a system change.
             inParams["RestorePointType"] = 12;
             inParams["EventType"] = 100;
-            mc.InvokeMethod("CreateRestorePoint", inParams, null);
-            return true;
+            // ReturnValue 0 is success; any other code means Windows made no restore point.
+            using var result = mc.InvokeMethod("CreateRestorePoint", inParams, null);
+            return Convert.ToInt64(result["ReturnValue"]) == 0;
         }
         catch { return false; }
     }

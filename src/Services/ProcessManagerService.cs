@@ -36,6 +36,7 @@ public class ProcessManagerService : IProcessManagerService
                     });
                 }
                 catch { }
+                finally { proc.Dispose(); }
             }
             return result;
         });

@@ -112,7 +112,8 @@ namespace SelneRia.Services
                     try
                     {
                         using var appKey = appPaths.OpenSubKey(subName);
-                        var exePath = appKey?.GetValue(null) as string;
+                        // The path may be stored in quotes, which File.Exists would take as part of it.
+                        var exePath = (appKey?.GetValue(null) as string)?.Trim('"');
                         if (string.IsNullOrWhiteSpace(exePath)) continue;
 
                         // Only File.Exists is checked, so an App Paths default value naming a

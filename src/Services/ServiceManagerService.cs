@@ -29,6 +29,7 @@ namespace SelneRia.Services
                         });
                     }
                     catch { }
+                    finally { svc.Dispose(); }
                 }
                 // Sorted by display name so the list order stays stable between refreshes.
                 return list.OrderBy(s => s.DisplayName).ToList();

@@ -183,8 +183,8 @@ namespace SelneRia.Services
         }
 
         /// <summary>
-        /// 调用软件自带的卸载程序（优先 QuietUninstallString，其次 UninstallString），以 runas 提权运行。
-        /// 找不到条目或无卸载命令时直接跳过。
+        /// 调用软件自带的卸载程序（优先 QuietUninstallString，其次 UninstallString），以 runas 提权运行；
+        /// 当前用户（HKCU）下的条目不提权，按用户自身权限运行。找不到条目或无卸载命令时直接跳过。
         /// </summary>
         public Task UninstallAsync(string softwareName)
         {
@@ -208,11 +208,14 @@ namespace SelneRia.Services
                     FileName = "cmd.exe",
                     Arguments = $"/c {cmd}",
                     UseShellExecute = true,   // runas 需要 UseShellExecute=true
-                    Verb = "runas"
+                    // A per-user entry may have been written by any unprivileged program, so its
+                    // command never gets administrator rights.
+                    Verb = software.IsPerUser ? "" : "runas"
                 };
-                // Returns as soon as the process is launched; the uninstaller's exit is not
-                // awaited, and a declined elevation prompt throws.
-                Process.Start(psi);
+                // Waits for the uninstall command to end, so a refreshed list no longer shows the
+                // program; a declined elevation prompt throws.
+                using var process = Process.Start(psi);
+                process?.WaitForExit();
             });
         }
 
@@ -278,7 +281,8 @@ namespace SelneRia.Services
                             UninstallString = uninstallStr ?? "",
                             QuietUninstallString = quiet ?? "",
                             EstimatedSize = Convert.ToInt64(appKey.GetValue("EstimatedSize") ?? 0) * 1024,
-                            IconPath = appKey.GetValue("DisplayIcon") as string ?? ""
+                            IconPath = appKey.GetValue("DisplayIcon") as string ?? "",
+                            IsPerUser = hive == RegistryHive.CurrentUser
                         });
                     }
                     catch { }

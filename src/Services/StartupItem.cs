@@ -13,6 +13,12 @@ namespace SelneRia.Services
         public string FilePath { get; set; }
 
         /// <summary>
+        /// The registry view a Run value was read from; a machine entry may exist only in the
+        /// 32-bit view.
+        /// </summary>
+        public Microsoft.Win32.RegistryView View { get; set; }
+
+        /// <summary>
         /// Any unlisted source value shows as "未知".
         /// </summary>
         public string SourceName => Source switch

@@ -54,7 +54,7 @@ public class StartupManagerService : IStartupManagerService
             foreach (var name in key.GetValueNames())
             {
                 if (key.GetValue(name) is string cmd)
-                    items.Add(new StartupItem { Id = $"{source}:{name}", Name = name, Command = cmd, Source = source, IsEnabled = true });
+                    items.Add(new StartupItem { Id = $"{source}:{name}", Name = name, Command = cmd, Source = source, IsEnabled = true, View = view });
             }
             using var dis = key.OpenSubKey(DisabledSubKey);
             if (dis != null)
@@ -62,7 +62,7 @@ public class StartupManagerService : IStartupManagerService
                 foreach (var name in dis.GetValueNames())
                 {
                     if (dis.GetValue(name) is string cmd)
-                        items.Add(new StartupItem { Id = $"{source}:{name}", Name = name, Command = cmd, Source = source, IsEnabled = false });
+                        items.Add(new StartupItem { Id = $"{source}:{name}", Name = name, Command = cmd, Source = source, IsEnabled = false, View = view });
                 }
             }
         }
@@ -176,13 +176,13 @@ public class StartupManagerService : IStartupManagerService
     });
 
     /// <summary>
-    /// Always opens the 64-bit view for machine entries. Writing HKLM usually needs elevation, and
-    /// OpenSubKey with write access then throws to the caller.
+    /// Opens machine entries in the view they were read from. Writing HKLM usually needs elevation,
+    /// and OpenSubKey with write access then throws to the caller.
     /// </summary>
     private void MoveRunValue(StartupItem item, bool enable)
     {
         var hive = item.Source == StartupSource.CurrentUserRun ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
-        var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : RegistryView.Registry64;
+        var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : item.View;
         using var hk = RegistryKey.OpenBaseKey(hive, view);
         using var key = hk.OpenSubKey(RunPath64, true) ?? hk.OpenSubKey(RunPath, true);
         if (key == null) return;
@@ -215,7 +215,7 @@ public class StartupManagerService : IStartupManagerService
     private void DeleteRunValue(StartupItem item)
     {
         var hive = item.Source == StartupSource.CurrentUserRun ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
-        var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : RegistryView.Registry64;
+        var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : item.View;
         using var hk = RegistryKey.OpenBaseKey(hive, view);
         using var key = hk.OpenSubKey(RunPath64, true) ?? hk.OpenSubKey(RunPath, true);
         if (key == null) return;
@@ -248,6 +248,9 @@ public class StartupManagerService : IStartupManagerService
     public Task SetDelayAsync(StartupItem item, int delaySeconds) => Task.Run(() =>
     {
         if (!item.IsEnabled) return;
+        // A startup-folder file has no Run value: writing one beside it would start the program twice.
+        if (item.Source is StartupSource.StartupFolder or StartupSource.CommonStartupFolder)
+            throw new NotSupportedException("启动文件夹中的项不能设置延迟");
         var cmd = StripDelayWrap(item.Command);
         var newCmd = delaySeconds > 0
             ? $"cmd /c timeout /t {delaySeconds} /nobreak >nul & {cmd}"
@@ -279,7 +282,7 @@ public class StartupManagerService : IStartupManagerService
     private void SetRunValue(StartupItem item, string value)
     {
         var hive = item.Source == StartupSource.CurrentUserRun ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
-        var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : RegistryView.Registry64;
+        var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : item.View;
         var path = item.Source == StartupSource.CurrentUserRun ? RunPath : RunPath64;
         using var hk = RegistryKey.OpenBaseKey(hive, view);
         using var key = hk.OpenSubKey(path, true) ?? hk.OpenSubKey(RunPath, true);

@@ -218,8 +218,9 @@ public class SystemCleanService : ISystemCleanService
         try
         {
             if (!Directory.Exists(path)) return 0;
-            // Any single unreadable file or folder throws, and the whole size then counts as 0.
-            return Directory.GetFiles(path, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+            // Unreadable files and folders are skipped, so one of them does not zero the whole size;
+            // hidden and system files still count, as they are cleaned too.
+            return new DirectoryInfo(path).GetFiles("*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).Sum(f => f.Length);
         }
         catch { return 0; }
     }

@@ -22,7 +22,8 @@ public partial class WelbenoAccountService : ObservableObject
     [ObservableProperty] private string _nickname = "";  // 用户昵称（绑定）
     [ObservableProperty] private int _userId;            // 中心用户ID
     [ObservableProperty] private int _balance;           // 葫芦币余额（绑定）
-    public IReadOnlyList<WelbenoQuota> Quotas => _quotas;   // 免费配额（用量面板）
+    /// <summary>A fresh copy at each read, so a raised change makes the bound usage panel show the new rows.</summary>
+    public IReadOnlyList<WelbenoQuota> Quotas => _quotas.ToArray();   // 免费配额（用量面板）
     [ObservableProperty] private string _statusText = "未登录葫芦中心账号"; // 绑定
 
     public string BalanceDisplay => IsLoggedIn ? $"{Balance} 葫芦币" : "—";
@@ -137,6 +138,7 @@ public partial class WelbenoAccountService : ObservableObject
         // hand.
         OnPropertyChanged(nameof(BalanceDisplay));
         OnPropertyChanged(nameof(UserDisplay));
+        OnPropertyChanged(nameof(Quotas));
         StatusText = $"已登录：{UserDisplay}";
     }
     private Task RefreshQuotasAsync() => RefreshAsync();
@@ -229,6 +231,7 @@ public partial class WelbenoAccountService : ObservableObject
         UserId = 0;
         Balance = 0;
         _quotas.Clear();
+        OnPropertyChanged(nameof(Quotas));
         StatusText = "未登录葫芦中心账号";
         // Failing to delete the token file is ignored, so a leftover token can log the user in
         // again on the next start.

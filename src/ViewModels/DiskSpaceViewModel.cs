@@ -16,10 +16,10 @@ public partial class DiskSpaceViewModel : ObservableObject
     private readonly IDiskSpaceService _spaceService;
     private readonly IDiskToolService _diskToolService;
     /// <summary>
-    /// Shared by the cache scan and the orphan scan: starting one replaces the source of the other,
-    /// so CancelScan then cancels only the most recently started scan.
+    /// The cache scan's source; the orphan scan has its own, so CancelScan stops both when both run.
     /// </summary>
     private CancellationTokenSource? _scanCts;
+    private CancellationTokenSource? _orphanCts;
     /// <summary>
     /// Separate from the scan source so that cancelling also stops a running folder analysis.
     /// </summary>
@@ -246,6 +246,7 @@ public partial class DiskSpaceViewModel : ObservableObject
     private void CancelScan()
     {
         _scanCts?.Cancel();
+        _orphanCts?.Cancel();
         _dirCts?.Cancel();
         StatusText = "正在取消...";
     }
@@ -258,12 +259,12 @@ public partial class DiskSpaceViewModel : ObservableObject
         OrphanStatus = "";
         IsScanningOrphan = true;
         OrphanStatus = "正在扫描 AppData 残留数据（应用本体已卸载但数据残留）...";
-        _scanCts = new CancellationTokenSource();
+        _orphanCts = new CancellationTokenSource();
 
         var progress = new Progress<int>(_ => { });
         try
         {
-            var targets = await _spaceService.ScanOrphanAsync(progress, _scanCts.Token);
+            var targets = await _spaceService.ScanOrphanAsync(progress, _orphanCts.Token);
             foreach (var t in targets) OrphanTargets.Add(t);
             if (targets.Count == 0)
             {

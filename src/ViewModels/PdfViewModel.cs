@@ -343,6 +343,18 @@ public partial class PdfViewModel : ObservableObject
     /// </summary>
     private string? _lastBatchRef;
 
+    /// <summary>
+    /// Output name stem of the i-th batch file (i counts from 1). A name that an earlier file of
+    /// the batch already has gets "_i", so two inputs of one name from different folders do not
+    /// write the same output.
+    /// </summary>
+    private string BatchStem(string file, int i)
+    {
+        var stem = System.IO.Path.GetFileNameWithoutExtension(file);
+        return BatchFiles.Take(i - 1).Any(f => string.Equals(System.IO.Path.GetFileNameWithoutExtension(f), stem, StringComparison.OrdinalIgnoreCase))
+            ? $"{stem}_{i}" : stem;
+    }
+
     [RelayCommand]
     private async Task AddWatermarkAsync()
     {
@@ -405,9 +417,7 @@ public partial class PdfViewModel : ObservableObject
                 i++; BatchProgressText = $"正在处理 {i}/{BatchFiles.Count}：{System.IO.Path.GetFileName(file)}";
                 try
                 {
-                    // Output names come only from the input file name, so two inputs with the same
-                    // name from different folders write to the same output path.
-                    var outPath = System.IO.Path.Combine(dialog.SelectedPath, System.IO.Path.GetFileNameWithoutExtension(file) + "_watermarked.pdf");
+                    var outPath = System.IO.Path.Combine(dialog.SelectedPath, BatchStem(file, i) + "_watermarked.pdf");
                     await _pdfService.AddWatermarkAsync(file, outPath, WatermarkText.Trim());
                     okN++;
                 }
@@ -439,7 +449,7 @@ public partial class PdfViewModel : ObservableObject
                 i++; BatchProgressText = $"正在处理 {i}/{BatchFiles.Count}：{System.IO.Path.GetFileName(file)}";
                 // Each PDF gets its own "_img" subfolder in the chosen directory. For example,
                 // a.pdf goes to a_img.
-                try { await _pdfService.ConvertToImagesAsync(file, System.IO.Path.Combine(dialog.SelectedPath, System.IO.Path.GetFileNameWithoutExtension(file) + "_img")); okN++; }
+                try { await _pdfService.ConvertToImagesAsync(file, System.IO.Path.Combine(dialog.SelectedPath, BatchStem(file, i) + "_img")); okN++; }
                 catch { failN++; }
             }
             StatusText = $"批量转图片完成：成功 {okN}，失败 {failN}";
@@ -469,7 +479,7 @@ public partial class PdfViewModel : ObservableObject
                     var text = await _pdfService.ExtractTextAsync(file);
                     // Existing .txt files with the same name in the output directory are
                     // overwritten.
-                    await System.IO.File.WriteAllTextAsync(System.IO.Path.Combine(dialog.SelectedPath, System.IO.Path.GetFileNameWithoutExtension(file) + ".txt"), text);
+                    await System.IO.File.WriteAllTextAsync(System.IO.Path.Combine(dialog.SelectedPath, BatchStem(file, i) + ".txt"), text);
                     okN++;
                 }
                 catch { failN++; }
@@ -498,7 +508,7 @@ public partial class PdfViewModel : ObservableObject
                 i++; BatchProgressText = $"正在处理 {i}/{BatchFiles.Count}：{System.IO.Path.GetFileName(file)}";
                 try
                 {
-                    var outPath = System.IO.Path.Combine(dialog.SelectedPath, System.IO.Path.GetFileNameWithoutExtension(file) + "_compressed.pdf");
+                    var outPath = System.IO.Path.Combine(dialog.SelectedPath, BatchStem(file, i) + "_compressed.pdf");
                     await _pdfService.CompressAsync(file, outPath);
                     okN++;
                 }

@@ -80,11 +80,13 @@ public partial class SoftwareManagerViewModel : ObservableObject
 
         try
         {
+            StatusText = $"正在卸载 {target.Name}...";
             // The coin charge runs only after this call returns without throwing, so an uninstall
             // that fails to start charges nothing.
             await _softwareService.UninstallAsync(target.Name);
-            StatusText = $"正在卸载 {target.Name}...";
             try { await _charge.ConsumeAsync("software_uninstall", refKey, "软件卸载"); } catch { /* 静默 */ }
+            // The uninstaller has ended, so the list is read again without the removed program.
+            await RefreshAsync();
         }
         catch (Exception ex)
         {

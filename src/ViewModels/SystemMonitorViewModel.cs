@@ -97,7 +97,7 @@ public partial class SystemMonitorViewModel : ObservableObject
 
     private static string FormatRate(double kbps)
     {
-        // For example, 2048 shows as 2.0 Mbps and 512 shows as 512 KB/s.
-        return kbps >= 1024 ? $"{kbps / 1024:0.0} Mbps" : $"{kbps:0} KB/s";
+        // The rate is in kilobytes per second: 2048 shows as 2.0 MB/s and 512 shows as 512 KB/s.
+        return kbps >= 1024 ? $"{kbps / 1024:0.0} MB/s" : $"{kbps:0} KB/s";
     }
 }

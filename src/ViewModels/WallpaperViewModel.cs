@@ -105,10 +105,17 @@ public partial class WallpaperViewModel : ObservableObject
 
     private async Task LoadCategoriesAsync()
     {
-        var cats = await _wallpaperService.GetCategoriesAsync();
-        Categories.Clear();
-        foreach (var cat in cats)
-            Categories.Add(cat);
+        try
+        {
+            var cats = await _wallpaperService.GetCategoriesAsync();
+            Categories.Clear();
+            foreach (var cat in cats)
+                Categories.Add(cat);
+        }
+        catch (Exception ex)
+        {
+            StatusText = "加载分类失败: " + ex.Message;
+        }
     }
 
     [RelayCommand]

@@ -18,6 +18,8 @@ namespace SelneRia.Views
         /// fails.
         /// </summary>
         private bool _updatePromptShown;
+        /// <summary>Set by the tray Exit item, so the Closing handler lets the window close.</summary>
+        private bool _exiting;
 
         public MainWindow()
         {
@@ -126,7 +128,7 @@ namespace SelneRia.Views
         private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
             var settings = _settingsService.GetSettings();
-            if (settings.MinimizeToTray)
+            if (settings.MinimizeToTray && !_exiting)
             {
                 // With tray mode on, closing the window never exits; only the tray Exit item ends
                 // the app.
@@ -161,11 +163,9 @@ namespace SelneRia.Views
 
         private void NotifyIcon_Exit(object? sender, EventArgs e)
         {
-            var settings = _settingsService.GetSettings();
-            // Tray mode is switched off and saved so the Closing handler triggered by Shutdown
-            // lets the window close; the setting stays off on the next run.
-            settings.MinimizeToTray = false;
-            _settingsService.SaveSettings(settings);
+            // Marks the exit so the Closing handler triggered by Shutdown lets the window close;
+            // the tray setting itself is left as the user chose it.
+            _exiting = true;
             _notifyIcon?.Dispose();
             System.Windows.Application.Current.Shutdown();
         }

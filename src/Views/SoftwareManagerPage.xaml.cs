@@ -81,6 +81,8 @@ namespace SelneRia.Views
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
                     await _vm.UninstallCommand.ExecuteAsync(soft);
+                    // The grid holds a filtered copy, so the list the uninstall refreshed is filtered again.
+                    ApplyFilter();
                 }
             }
         }

@@ -24,6 +24,10 @@ public partial class SystemMonitorPage : System.Windows.Controls.Page
         // Ticks run on the UI thread, so Sample must stay short or the page stutters every second.
         _timer.Tick += (_, _) => { _vm.Sample(); };
         _timer.Start();
+        // Samples only while the page is shown or its floating window is open, so pages left
+        // behind stop their timers.
+        Loaded += (_, _) => _timer.Start();
+        Unloaded += (_, _) => { if (_floatingWindow == null) _timer.Stop(); };
     }
 
     private void ShowFloating_Click(object sender, RoutedEventArgs e)
@@ -34,7 +38,7 @@ public partial class SystemMonitorPage : System.Windows.Controls.Page
             _floatingWindow = new FloatingMonitorWindow();
             // Clearing the field on Closed lets the next click create a fresh window instead of
             // activating a closed one.
-            _floatingWindow.Closed += (_, _) => { _floatingWindow = null; };
+            _floatingWindow.Closed += (_, _) => { _floatingWindow = null; if (!IsLoaded) _timer.Stop(); };
             _floatingWindow.Show();
         }
         else

@@ -25,17 +25,27 @@ namespace SelneRia.Views
             DataContext = _vm;
 
             _account = _vm.Account;
-            // Subscriptions are never removed, so each new portal page stays attached to the
-            // shared account service.
-            _account.LoginCompleted += UpdateButtons;
-
-            _account.PropertyChanged += (_, e) =>
+            // Attached while the page is shown and removed when it leaves, so the shared account
+            // service does not keep old portal pages alive.
+            Loaded += (_, _) =>
             {
-                if (e.PropertyName == nameof(WelbenoAccountService.IsLoggedIn))
-                    UpdateButtons();
+                _account.LoginCompleted += UpdateButtons;
+                _account.PropertyChanged += Account_PropertyChanged;
+                UpdateButtons();
+            };
+            Unloaded += (_, _) =>
+            {
+                _account.LoginCompleted -= UpdateButtons;
+                _account.PropertyChanged -= Account_PropertyChanged;
             };
 
             UpdateButtons();
+        }
+
+        private void Account_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(WelbenoAccountService.IsLoggedIn))
+                UpdateButtons();
         }
 
         private void UpdateButtons()

@@ -49,7 +49,7 @@ public class AdBlockTests
     }
 
     [Fact]
-    public async Task HostsEntries_CountsUniqueDomainsAfterOwnHeaderOnly_AndBackupRestoreCopiesHosts()
+    public async Task HostsEntries_CountsUniqueDomainsAfterOwnHeaderOnly_MarkBlockingOn_AndBackupRestoreCopiesHosts()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(HostsPath)!);
         File.WriteAllLines(HostsPath, new[]
@@ -66,6 +66,19 @@ public class AdBlockTests
         var service = FreshService();
         Assert.Equal(2, (await service.GetStatsAsync()).HostsEntries);
         Assert.Equal(2, await service.GetBlockedCountAsync());
+        // The block written before a restart still stands, so blocking reads as on.
+        Assert.True(await service.IsEnabledAsync());
+
+        // A manual backup to the default place keeps the pre-enable snapshot that disabling restores.
+        var snapshot = Path.Combine(DataDir, "hosts.backup");
+        File.WriteAllText(snapshot, "127.0.0.1 localhost\n");
+        var manual = await service.BackupHostsAsync();
+        Assert.Equal("127.0.0.1 localhost\n", File.ReadAllText(snapshot));
+        File.WriteAllText(HostsPath, "");
+        await service.RestoreHostsAsync();
+        Assert.Equal(2, await service.GetBlockedCountAsync());
+        File.Delete(snapshot);
+        File.Delete(manual);
 
         var backup = Path.Combine(TestEnvironment.NewDir("hosts"), "hosts.bak");
         Assert.Equal(backup, await service.BackupHostsAsync(backup));

@@ -36,6 +36,12 @@ public class ArchivePdfTests
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(dest, "a.txt")));
         Assert.Equal("beta", File.ReadAllText(Path.Combine(dest, "sub", "b.txt")));
 
+        var sevenZip = Path.ChangeExtension(zip, ".7z");
+        await service.CompressAsync(src, sevenZip, ArchiveFormat.SevenZip, new Progress<double>());
+        var dest7z = TestEnvironment.NewDir("dest7z");
+        await service.ExtractAsync(sevenZip, dest7z, new Progress<double>());
+        Assert.Equal("beta", File.ReadAllText(Path.Combine(dest7z, "sub", "b.txt")));
+
         await Assert.ThrowsAsync<InvalidOperationException>(
             () => service.CompressAsync(TestEnvironment.NewDir("empty"), zip + "2", ArchiveFormat.Zip, new Progress<double>()));
     }

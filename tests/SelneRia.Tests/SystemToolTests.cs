@@ -15,6 +15,8 @@ public class SystemToolTests
         File.WriteAllText(file, "shortcut");
         var service = new StartupManagerService();
         var item = new StartupItem { Name = "tool", Source = StartupSource.StartupFolder, FilePath = file, IsEnabled = true };
+        // A folder item has no Run value to delay; one written beside the file would start it twice.
+        await Assert.ThrowsAsync<NotSupportedException>(() => service.SetDelayAsync(item, 30));
 
         await service.DisableAsync(item);
         var disabled = Path.Combine(folder, "Disabled", "tool.lnk");
