@@ -11,11 +11,12 @@ namespace SelneRia.Services;
 public class StartupManagerService : IStartupManagerService
 {
     /// <summary>
-    /// The per-user Run key path. RunPath64 names the same key with different casing. Registry
-    /// lookups ignore case, so the two differ only in which hive and view each is used with.
+    /// The per-user Run key path. MachineRunPath names the same key with different casing.
+    /// Registry lookups ignore case, so the two differ only in which hive and view each is used
+    /// with.
     /// </summary>
     private const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string RunPath64 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+    private const string MachineRunPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
     /// <summary>
     /// Used both as the registry subkey name and as the startup subfolder name that hold disabled
     /// entries.
@@ -29,8 +30,8 @@ public class StartupManagerService : IStartupManagerService
         // them as separate keys. An entry present in both views with the same name collapses to
         // one item in the dedup below.
         ReadRunKey(RegistryHive.CurrentUser, RegistryView.Default, RunPath, StartupSource.CurrentUserRun, items);
-        ReadRunKey(RegistryHive.LocalMachine, RegistryView.Registry64, RunPath64, StartupSource.MachineRun, items);
-        ReadRunKey(RegistryHive.LocalMachine, RegistryView.Registry32, RunPath64, StartupSource.MachineRun, items);
+        ReadRunKey(RegistryHive.LocalMachine, RegistryView.Registry64, MachineRunPath, StartupSource.MachineRun, items);
+        ReadRunKey(RegistryHive.LocalMachine, RegistryView.Registry32, MachineRunPath, StartupSource.MachineRun, items);
         var userStartup = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
         ReadStartupFolder(userStartup, StartupSource.StartupFolder, items);
         var commonStartup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), "Programs", "StartUp");
@@ -184,7 +185,7 @@ public class StartupManagerService : IStartupManagerService
         var hive = item.Source == StartupSource.CurrentUserRun ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
         var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : item.View;
         using var hk = RegistryKey.OpenBaseKey(hive, view);
-        using var key = hk.OpenSubKey(RunPath64, true) ?? hk.OpenSubKey(RunPath, true);
+        using var key = hk.OpenSubKey(MachineRunPath, true) ?? hk.OpenSubKey(RunPath, true);
         if (key == null) return;
         // The Disabled subkey is created even when the value is only being enabled.
         using var disabledKey = key.OpenSubKey(DisabledSubKey, true) ?? key.CreateSubKey(DisabledSubKey);
@@ -217,7 +218,7 @@ public class StartupManagerService : IStartupManagerService
         var hive = item.Source == StartupSource.CurrentUserRun ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
         var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : item.View;
         using var hk = RegistryKey.OpenBaseKey(hive, view);
-        using var key = hk.OpenSubKey(RunPath64, true) ?? hk.OpenSubKey(RunPath, true);
+        using var key = hk.OpenSubKey(MachineRunPath, true) ?? hk.OpenSubKey(RunPath, true);
         if (key == null) return;
         key.DeleteValue(item.Name, false);
         using var disabledKey = key.OpenSubKey(DisabledSubKey, true);
@@ -283,7 +284,7 @@ public class StartupManagerService : IStartupManagerService
     {
         var hive = item.Source == StartupSource.CurrentUserRun ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
         var view = item.Source == StartupSource.CurrentUserRun ? RegistryView.Default : item.View;
-        var path = item.Source == StartupSource.CurrentUserRun ? RunPath : RunPath64;
+        var path = item.Source == StartupSource.CurrentUserRun ? RunPath : MachineRunPath;
         using var hk = RegistryKey.OpenBaseKey(hive, view);
         using var key = hk.OpenSubKey(path, true) ?? hk.OpenSubKey(RunPath, true);
         if (key == null) return;
