@@ -56,8 +56,8 @@ public partial class NetRepairViewModel : ObservableObject
         {
             var results = await _service.RepairAsync();
             foreach (var r in results) Steps.Add(r);
-            var ok2 = results.Count(s => s.Success);
-            StatusText = $"修复完成：成功 {ok2}/{results.Count}（重置类操作需管理员权限，完成后建议重启电脑）";
+            var succeeded = results.Count(s => s.Success);
+            StatusText = $"修复完成：成功 {succeeded}/{results.Count}（重置类操作需管理员权限，完成后建议重启电脑）";
             // Charging happens only after the repair returns, even if some steps failed; a thrown
             // repair skips it.
             if (refKey != null)
