@@ -10,7 +10,7 @@ namespace SelneRia.Services
     {
         public Task<List<ServiceInfo>> GetServicesAsync()
         {
-            return Task.Run<List<ServiceInfo>>(() =>
+            return Task.Run(() =>
             {
                 var list = new List<ServiceInfo>();
                 // Reading a property can throw for services that vanish or deny access; such

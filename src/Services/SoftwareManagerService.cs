@@ -25,7 +25,7 @@ namespace SelneRia.Services
         /// </summary>
         public Task<List<InstalledSoftware>> GetInstalledSoftwareAsync()
         {
-            return Task.Run<List<InstalledSoftware>>(() =>
+            return Task.Run(() =>
             {
                 var list = new List<InstalledSoftware>();
                 // Read order sets precedence: HKLM 64-bit comes first, so its entry wins the
@@ -107,7 +107,6 @@ namespace SelneRia.Services
         /// <summary>从官方发布接口获取最新版本号（Edge: 微软 EdgeUpdates API；Firefox: 官方 product-details API）。</summary>
         private async Task<(string Edge, string Firefox)> FetchLatestVersionsAsync()
         {
-            string edge = null, firefox = null;
             // 两个请求并行发出（独立、各自容错）
             var edgeTask = Task.Run(async () =>
             {
@@ -133,9 +132,7 @@ namespace SelneRia.Services
             // Both tasks never throw, so WhenAll completes and the awaits below only read finished
             // results.
             await Task.WhenAll(edgeTask, fxTask);
-            edge = await edgeTask;
-            firefox = await fxTask;
-            return (edge, firefox);
+            return (await edgeTask, await fxTask);
         }
 
         /// <summary>从 EdgeUpdates API 响应中提取 Stable/Windows/x64 的最新版本。</summary>

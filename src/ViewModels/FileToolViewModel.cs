@@ -171,7 +171,6 @@ public partial class FileToolViewModel : ObservableObject
         DuplicateStatus = $"已删除 {deleted} 个重复文件";
         // A failed charge is ignored so the user still sees the deletion result.
         try { await _charge.ConsumeAsync("file_shred", refKey, "重复文件清理"); } catch { }
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
